@@ -147,6 +147,7 @@ namespace NetFlowSimulator
 			this.groupBox1.TabIndex = 0;
 			this.groupBox1.TabStop = false;
 			this.groupBox1.Text = "Send To";
+			this.groupBox1.AllowDrop = true;
 			this.groupBox1.DragDrop += new DragEventHandler(this.myDragDrop);
 			this.groupBox1.DragEnter += new DragEventHandler(this.myDragEnter);
 			// 
@@ -170,6 +171,7 @@ namespace NetFlowSimulator
 			this.panelSettings.Name = "panelSettings";
 			this.panelSettings.Size = new Size(687, 200);
 			this.panelSettings.TabIndex = 12;
+			this.panelSettings.AllowDrop = true;
 			this.panelSettings.DragDrop += new DragEventHandler(this.myDragDrop);
 			this.panelSettings.DragEnter += new DragEventHandler(this.myDragEnter);
 			// 
@@ -183,6 +185,7 @@ namespace NetFlowSimulator
 			this.comboBoxDataFiles.Size = new Size(481, 21);
 			this.comboBoxDataFiles.TabIndex = 30;
 			this.comboBoxDataFiles.Leave += new EventHandler(this.comboBoxDataFiles_Leave);
+			this.comboBoxDataFiles.AllowDrop = true;
 			this.comboBoxDataFiles.DragDrop += new DragEventHandler(this.myDragDrop);
 			this.comboBoxDataFiles.DragEnter += new DragEventHandler(this.myDragEnter);
 			// 
@@ -412,6 +415,7 @@ namespace NetFlowSimulator
 			this.labelDataFile.Size = new Size(481, 20);
 			this.labelDataFile.TabIndex = 2;
 			this.labelDataFile.TextChanged += new EventHandler(this.labelDataFile_TextChanged);
+			this.labelDataFile.AllowDrop = true;
 			this.labelDataFile.DragDrop += new DragEventHandler(this.labelDataFile_DragDrop);
 			this.labelDataFile.DragEnter += new DragEventHandler(this.labelDataFile_DragEnter);
 			// 
@@ -534,6 +538,7 @@ namespace NetFlowSimulator
 			this.Name = "Sender";
 			this.Text = "NetFlow Simulator";
 			this.Load += new EventHandler(this.Sender_Load);
+			this.AllowDrop = true;
 			this.DragDrop += new DragEventHandler(this.Sender_DragDrop);
 			this.DragEnter += new DragEventHandler(this.Sender_DragEnter);
 			this.groupBox1.ResumeLayout(false);
@@ -1268,10 +1273,9 @@ namespace NetFlowSimulator
 					}
 					else
 					{
-						// The repeat sleep is skipped after the final loop. When no sleep applies,
-						// the send is marked complete and the loop ends. This also ends the loop
-						// early when repeat is enabled but the repeat delay is 0.
-						if (_sendStatus == DataSendStatus.Sending && _repeatFlag && _repeatSendDelay > 0 && _currentLoop < _totalLoops)
+						// The repeat sleep is skipped after the final loop. When no repeat is left,
+						// the send is marked complete and the loop ends.
+						if (_sendStatus == DataSendStatus.Sending && _repeatFlag && _currentLoop < _totalLoops)
 						{
 							int sleepMS = 1;
 							if (_repeatSendDelayUnits == TimeDelayUnits.sec)
@@ -1333,7 +1337,7 @@ namespace NetFlowSimulator
 					if (CancelSend())
 						break;
 
-					if (_sendStatus == DataSendStatus.Sending && _repeatFlag && _repeatSendDelay > 0 && _currentLoop < _totalLoops)
+					if (_sendStatus == DataSendStatus.Sending && _repeatFlag && _currentLoop < _totalLoops)
 					{
 						int sleepMS = 1;
 						if (_repeatSendDelayUnits == TimeDelayUnits.sec)
