@@ -154,7 +154,12 @@ namespace WMINotifications {
 								writeDebug("Processing MATCH: " + _clientRequest.ToString());
 								XMLUtil.processXML(_clientRequest.ToString(),1,_mgmtActions);
 								writeDebug("Responding: ");
-								respondToClient(_sw,_mgmtActions);
+								if(quit){
+									hangupClientResponse(_sw);
+									_mgmtActions.haltPolling();
+								} else {
+									respondToClient(_sw,_mgmtActions);
+								}
 								_clientRequest = new StringBuilder();
 								_iCount = 0;
 								// Ends the read loop, so a connection serves exactly one request.

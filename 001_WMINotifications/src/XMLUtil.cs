@@ -133,6 +133,9 @@ namespace WMINotifications
 							deleteHost((XmlNode)_dhosts.Current, pMgmtActions);
 						}		// end while node has host elements
 						break;
+					case XMLUtil.NODE_CONTROL_QUIT :
+						WMINotifications.quit = true;
+						break;
 				}
 			}
 		}
