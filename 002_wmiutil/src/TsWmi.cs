@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
-namespace wmiutil
+namespace WMIBean
 {
     /// <summary>
     /// Command Line Argument processor
