@@ -130,7 +130,8 @@ namespace Tests
 			Field<CheckBox>("checkBoxMillisecondsToWait").Checked = true;
 			Field<NumericUpDown>("numericUpDownMillisecondsToWait").Value = 200;
 			StartSending(true, "01\n02\n03\n04\n05\n06\n07\n08\n09\n0A\n");
-			while (receiver.Available == 0)
+			DateTime deadline = DateTime.Now.AddSeconds(20);
+			while (receiver.Available == 0 && DateTime.Now < deadline)
 				Application.DoEvents();
 			Field<Button>("buttonStop").PerformClick();
 

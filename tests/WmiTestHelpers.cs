@@ -41,7 +41,8 @@ namespace Tests
 	{
 		/// <summary>
 		/// Starts one of the programs, copied beside the tests, under Mono with its standard
-		/// streams redirected.
+		/// streams redirected. One still running after a minute is killed, so that a test waiting
+		/// on it fails rather than hangs.
 		/// </summary>
 		public static Process Start(string exe, string arguments)
 		{
@@ -49,7 +50,20 @@ namespace Tests
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.RedirectStandardOutput = true;
-			return Process.Start(info);
+			Process process = Process.Start(info);
+			System.Threading.ThreadPool.QueueUserWorkItem(state =>
+			{
+				try
+				{
+					if (!process.WaitForExit(60000))
+						process.Kill();
+				}
+				catch (SystemException)
+				{
+					// It ended, or its test has let it go.
+				}
+			});
+			return process;
 		}
 
 		/// <summary>
