@@ -7,6 +7,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace System.Management
@@ -125,7 +126,7 @@ namespace System.Management
 			if (property.Value is ManagementBaseObject || property.Value is Array)
 			{
 				element.RemoveAttribute(property.Name);
-				IEnumerable<object> items = property.Value is Array ? (IEnumerable<object>)System.Linq.Enumerable.Cast<object>((Array)property.Value) : new object[] { property.Value };
+				IEnumerable<object> items = property.Value is Array ? ((Array)property.Value).Cast<object>() : new object[] { property.Value };
 				foreach (object item in items)
 				{
 					XmlElement child = element.OwnerDocument.CreateElement(property.Name);
