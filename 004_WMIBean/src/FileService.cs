@@ -76,9 +76,9 @@ namespace WMIBean
 			{
 				lResult.Append(buildElement(XMLUtil.NODE_FILERESP_EXISTS, lFound.Count > 0));
 			}
-			foreach (ManagementObject lInstance in lFound)
+			else
 			{
-				if (lMethod != null)
+				foreach (ManagementObject lInstance in lFound)
 					lResult.Append(buildElement(XMLUtil.NODE_FILERESP_RETURNVAL, lInstance.InvokeMethod(lMethod, lParams)));
 			}
 			if (lIsProcess)
