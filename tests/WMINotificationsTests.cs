@@ -22,7 +22,7 @@ namespace Tests
   <HOST NAME='server1' USER='admin' PASSWORD='secret'>
     <NAMESPACE NAME='root\CIMV2'>
       <Win32_OperatingSystem Name='Windows Server' LastBootUpTime='{0}' />
-      <Win32_Service Name='Spooler' State='{1}' />
+      <Win32_Service Name='Spooler' DisplayName='Print &amp; Fax' State='{1}' />
     </NAMESPACE>
   </HOST>
 </WMI>";
@@ -109,13 +109,13 @@ namespace Tests
 			Assert.Equal("<NOTIFICATION>\n<EVENTTYPE>NOTIFICATION</EVENTTYPE>\n<HOSTID>server1</HOSTID>\n<EVENTID>SPOOLER_DOWN</EVENTID>\n"
 				+ "<HOSTKEY>HK7</HOSTKEY>\n<SEVERITY>MAJOR</SEVERITY>\n<KEYINFO>spooler</KEYINFO>\n<EVENTTABLE>__InstanceModificationEvent</EVENTTABLE>\n"
 				+ "<QUERY>SELECT * FROM __InstanceModificationEvent WITHIN 1 WHERE TargetInstance ISA &apos;Win32_Service&apos; AND TargetInstance.State = &apos;Stopped&apos; </QUERY>\n"
-				+ "<EXTENDEDINFO>Name=Spooler\nState=Stopped\n</EXTENDEDINFO>\n</NOTIFICATION>\n\n", NextEvent(10));
+				+ "<EXTENDEDINFO>Name=Spooler\nDisplayName=Print &amp; Fax\nState=Stopped\n</EXTENDEDINFO>\n</NOTIFICATION>\n\n", NextEvent(10));
 			Assert.Null(NextEvent(2));
 
 			SpoolerState("Running");
 			string clearing = NextEvent(10);
 			Assert.StartsWith("<NOTIFICATION>\n<EVENTTYPE>CLEARING</EVENTTYPE>\n<HOSTID>server1</HOSTID>\n<EVENTID>SPOOLER_DOWN</EVENTID>\n", clearing);
-			Assert.Contains("<EXTENDEDINFO>Name=Spooler\nState=Running\n</EXTENDEDINFO>", clearing);
+			Assert.Contains("<EXTENDEDINFO>Name=Spooler\nDisplayName=Print &amp; Fax\nState=Running\n</EXTENDEDINFO>", clearing);
 		}
 
 		[Fact]
@@ -177,6 +177,45 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASubscriptionThatCannotConnectKeepsItsErrorAndIsNotRunning()
+		{
+			Handle(Hosts("ADDHOSTS", string.Format(Subscription, "SPOOLER_DOWN")).Replace("server1", "nowhere"));
+			Notifications.WMIHost host = (Notifications.WMIHost)actions.MonitoredHosts["nowhere"];
+			Notifications.WMISubscription subscription = (Notifications.WMISubscription)host.Subscriptions["SPOOLER_DOWN"];
+
+			Assert.False(subscription.isMonitoring());
+			Assert.Equal("The RPC server is unavailable.", subscription.ErrorMsg);
+		}
+
+		[Fact]
+		public void PollingGoesOnWhileHostsAreAddedAndRemoved()
+		{
+			Notifications.WMIPollingWorker worker = new Notifications.WMIPollingWorker();
+			worker.PollTime = 0;
+			for (int i = 0; i < 50; i++)
+				worker.addHost(new Notifications.WMIHost { HostID = "host" + i });
+			worker.startMonitoring();
+			try
+			{
+				for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; )
+				{
+					worker.addHost(new Notifications.WMIHost { HostID = "extra" });
+					worker.removeHost("extra");
+				}
+				Thread monitor = (Thread)typeof(Notifications.WMIPollingWorker).GetField("monitorThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker);
+				Assert.True(monitor.IsAlive);
+			}
+			finally
+			{
+				// stopped once idle: an abort in the middle of reading the repository leaves it open
+				for (int i = 0; i < 50; i++)
+					worker.removeHost("host" + i);
+				Thread.Sleep(1000);
+				worker.stopMonitoring();
+			}
+		}
+
+		[Fact]
 		public void TheServiceAnswersRequestsAndQuits()
 		{
 			int port = Programs.FreePort();
@@ -193,6 +232,13 @@ namespace Tests
 						Assert.Equal("<NOTIFICATION>", reader.ReadLine());
 						Assert.Equal("", reader.ReadLine());
 						Assert.Equal("</NOTIFICATION>", reader.ReadLine());
+						client.ReceiveTimeout = 10000;
+						Assert.Null(reader.ReadLine());
+					}
+					// a client that leaves in the middle of a request
+					using (TcpClient client = Programs.Connect(port))
+					{
+						client.GetStream().Write(new byte[] { (byte)'<', (byte)'M', (byte)'>', (byte)'\n' }, 0, 4);
 					}
 					SpoolerState("Stopped");
 					Assert.Contains("<EVENTID>SPOOLER_DOWN</EVENTID>", NextEvent(10));
@@ -201,6 +247,7 @@ namespace Tests
 						StreamWriter writer = new StreamWriter(client.GetStream());
 						writer.Write("<MANAGEMENT>\n<ADDHOSTS>\n</HOST>\n</MANAGEMENT>\n");
 						writer.Flush();
+						client.ReceiveTimeout = 10000;
 						StreamReader reader = new StreamReader(client.GetStream());
 						Assert.Equal("<NOTIFICATION>", reader.ReadLine());
 						Assert.Equal("<ERROR>", reader.ReadLine());

@@ -24,25 +24,26 @@ namespace WMINotifications
 		public static void HandleEvents(Object sender, EventArrivedEventArgs e)   
 		{
 		    ManagementEventWatcher _watcher = (ManagementEventWatcher)sender;  
+			TcpClient _tcpClient = new TcpClient();
 		    try {
-				TcpClient _tcpClient = new TcpClient();
 				_tcpClient.Connect("127.0.0.1",4477);
 				NetworkStream _clientStream = _tcpClient.GetStream();
 				StreamWriter _writer = new StreamWriter(_clientStream);
 				_writer.WriteLine(buildEventXML(_watcher,e));
 				_writer.Flush();
 				_writer.Close();
-				_tcpClient.Close();
 		    } catch (Exception err){
 		        // Send failures are only logged, so an event is lost if the listener is not
 		        // running.
 		        Console.WriteLine("Error:\n" + err.StackTrace);
+		    } finally {
+				_tcpClient.Close();
 		    }
 		}	
 		
 		/// <summary>
-		/// Notification fields come from the watcher's context values. Only QUERY is escaped, since
-		/// a query can contain '&lt;' or '&gt;'.
+		/// Notification fields come from the watcher's context values. QUERY and EXTENDEDINFO are
+		/// escaped, since a query or a property value can contain '&lt;' or '&gt;'.
 		/// </summary>
 		private static string buildEventXML(ManagementEventWatcher pWatcher ,EventArrivedEventArgs e)
 		{
@@ -72,7 +73,7 @@ namespace WMINotifications
 			    }
 		    } catch (Exception){
 		    }
-		    _eventXML.Append("<EXTENDEDINFO>"+_eventInfo+"</EXTENDEDINFO>\n");
+		    _eventXML.Append("<EXTENDEDINFO>"+SecurityElement.Escape(_eventInfo)+"</EXTENDEDINFO>\n");
 		    _eventXML.Append("</NOTIFICATION>\n");
 		    return _eventXML.ToString();
 		}

@@ -130,8 +130,9 @@ namespace WMINotifications {
 					// reaching processXML has its line breaks removed.
 					while(connected){						
 						_tmp = _sr.ReadLine();
-						// ReadLine returns null at end of stream; the loop then spins without
-						// reading further until connected is cleared.
+						// ReadLine returns null at end of stream: the client has gone, which
+						// ends the read loop.
+						if(_tmp == null) connected = false;
 						if(_tmp != null) {
 							_tmp = _tmp.Trim();
 							writeDebug("_tmp = " + _tmp);
@@ -171,12 +172,16 @@ namespace WMINotifications {
 					}
 				} catch (Exception e){
 						// Any failure while reading or processing is answered with a FAILED
-						// element carrying only the exception message.
-						receivedFailed(_sw,e.Message);		
+						// element carrying only the exception message, where the client can
+						// still be written to.
+						try{
+							receivedFailed(_sw,e.Message);		
+						} catch (IOException){
+						}
 					  	writeDebug(string.Format("Instance {0} :: Service() - Exception Caught {1}",listenPort,e));
 				}
-				// The socket is closed here only when quitting.
-				if(quit) _ns.Close();
+				// The connection has served its request, or failed: close it.
+				_ns.Close();
 			}
 		}			
   		
@@ -213,8 +218,7 @@ namespace WMINotifications {
 	    			printHelp(null);
 	    		}else {
 		    		if (_commandLine[MANAGEMENT_PORT] != null){
-		    			// A non-numeric port throws here; the catch below prints it only in debug
-		    			// mode.
+		    			// A non-numeric port throws here; the catch below prints it.
 		    			listenPort = int.Parse(_commandLine[MANAGEMENT_PORT]);
 			    		// -debug is read only together with a port, so it has no effect in the
 			    		// other modes.
@@ -248,7 +252,7 @@ namespace WMINotifications {
 			    	}
 	    		}
     		} catch(Exception e){
-    			writeDebug(e.Message);
+    			Console.WriteLine(e.Message);
     		}
     	}
   		

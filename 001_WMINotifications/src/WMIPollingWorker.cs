@@ -62,7 +62,9 @@ namespace WMINotifications
       // forever loop
       while (monitorHosts)
       {
-        Hashtable _nt = Hashtable.Synchronized(hostTable);
+        // a copy taken under the lock, so hosts added or removed meanwhile don't break the walk
+        Hashtable _nt;
+        lock (hostTable.SyncRoot) { _nt = (Hashtable)hostTable.Clone(); }
         IDictionaryEnumerator myEnumerator = _nt.GetEnumerator();
 
         while (myEnumerator.MoveNext())
@@ -156,7 +158,10 @@ namespace WMINotifications
         {
           uptime = DateTime.Now - _start;
         }
+        mgmtObject.Dispose();
       }
+      mgmtObjects.Dispose();
+      mgmtClass.Dispose();
 
       return uptime;
     }

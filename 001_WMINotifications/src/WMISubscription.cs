@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using WMIBean;
 
 namespace WMINotifications
 {
@@ -224,6 +225,9 @@ namespace WMINotifications
 			catch (Exception e)
 			{
 				if (DEBUG) Console.WriteLine("Management exception: " + e);
+				activeMonitoring = false;
+				ErrorCode = ErrorUtil.getErrorCode(e);
+				ErrorMsg = e.Message;
 			}
     }
 

@@ -52,6 +52,10 @@ namespace System.Management
 		{
 			return objects.GetEnumerator();
 		}
+
+		public void Dispose()
+		{
+		}
 	}
 
 	public class ManagementObjectSearcher
