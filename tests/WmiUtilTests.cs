@@ -9,7 +9,7 @@ namespace Tests
 	public class WmiUtilTests
 	{
 		private const string Repository = @"<WMI>
-  <HOST NAME='server1' USER='admin' PASSWORD='secret'>
+  <HOST NAME='server1' USER='admin' PASSWORD='se=cret'>
     <NAMESPACE NAME='root\CIMV2'>
       <Win32_Service Name='Spooler' State='{0}' />
     </NAMESPACE>
@@ -29,7 +29,7 @@ namespace Tests
 		public void TheEventsOfTheTypedFilterArePrinted()
 		{
 			using (TestRepository repository = new TestRepository(string.Format(Repository, "Running")))
-			using (Process program = Programs.Start("wmiutil.exe", "-host server1 -user admin -password secret -domain EXAMPLE"))
+			using (Process program = Programs.Start("wmiutil.exe", "-host server1 -user admin -password se=cret -domain EXAMPLE"))
 			{
 				ReadUntil(program, "Enter the Notification Filter");
 				program.StandardInput.WriteLine("SELECT * FROM __InstanceModificationEvent WITHIN 1 WHERE TargetInstance ISA 'Win32_Service'");

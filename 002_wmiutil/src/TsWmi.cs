@@ -44,8 +44,8 @@ namespace WMIBean
             foreach (string Txt in Args)
             {
                 // Look for new parameters (-,/ or --) and a
-                // possible enclosed value (=,:)
-                Parts = Spliter.Split(Txt, 3);
+                // possible enclosed value (=,:); any other word is a value
+                Parts = (Txt.StartsWith("-") || Txt.StartsWith("/")) ? Spliter.Split(Txt, 3) : new string[] { Txt };
 
                 switch (Parts.Length)
                 {
@@ -284,7 +284,7 @@ namespace WMIBean
                                 (string)innerVals[obName]);
                             break;
                         default:
-                            mgObject[pAttr.Name] = (string)innerVals[obName];
+                            mgObject[obName] = (string)innerVals[obName];
                             break;
                     }
             }
@@ -312,13 +312,13 @@ namespace WMIBean
                     string[] vals = pValues.Split(new char[]{','});
                     foreach(string aLine in vals)
                     {
-                        values = aLine.Split(new char[]{'='});
+                        values = aLine.Split(new char[]{'='}, 2);
                         innerVals.Add(values[0], values[1]);
                     }
                 }
                 else
                 {
-                    string[] vals = pValues.Split(new char[]{'='});
+                    string[] vals = pValues.Split(new char[]{'='}, 2);
                     innerVals.Add(vals[0], vals[1]);
                 }
             }
@@ -378,12 +378,12 @@ namespace WMIBean
                 sb.Append(pResponseCode);
                 sb.Append(XMLUtil.buildTag("CODE", true) + "\n");
                 sb.Append(XMLUtil.buildTag("MESSAGE"));
-                sb.Append(pMessage);
+                sb.Append(System.Security.SecurityElement.Escape(pMessage));
                 sb.Append(XMLUtil.buildTag("MESSAGE", true) + "\n");
                 if(pQuery != null)
                 {
                     sb.Append(XMLUtil.buildTag("QUERY"));
-                    sb.Append(pQuery);
+                    sb.Append(System.Security.SecurityElement.Escape(pQuery));
                     sb.Append(XMLUtil.buildTag("QUERY", true) + "\n");
                 }
                 sb.Append(XMLUtil.buildTag("ERROR", true) + "\n");
@@ -482,7 +482,15 @@ namespace WMIBean
             // The new event object contains the event content; such content
             // is stored in properties. Properties can be enumerated through
             // the Properties property.
-            PropertyData currentProperty = e.NewEvent.Properties["TargetInstance"];
+            PropertyData currentProperty = null;
+            try
+            {
+                currentProperty = e.NewEvent.Properties["TargetInstance"];
+            }
+            catch (ManagementException)
+            {
+                // WMI throws where the event has no such property
+            }
 
             if (currentProperty != null)
             {
