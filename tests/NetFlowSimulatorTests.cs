@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using NetFlowSimulator;
@@ -150,11 +151,18 @@ namespace Tests
 		[Fact]
 		public void XmlRecordsWithTheSameHeaderPairShareOneV5Packet()
 		{
-			StartSending(false, Flow("2026-12-14 10:00:00", 5000, 1) + Flow("2026-12-14 10:00:00", 5000, 2) + Flow("2026-12-14 10:00:01", 6000, 3));
+			StringBuilder longRun = new StringBuilder();
+			for (int i = 0; i < 31; i++)
+				longRun.Append(Flow("2026-12-14 10:00:02", 7000, 9));
+			StartSending(false, Flow("2026-12-14 10:00:00", 5000, 1) + Flow("2026-12-14 10:00:00", 5000, 2) + Flow("2026-12-14 10:00:01", 6000, 3), longRun.ToString());
 
 			List<byte[]> packets = Received("Send complete");
 
-			Assert.Equal(2, packets.Count);
+			// a v5 packet carries 30 records at the most
+			Assert.Equal(4, packets.Count);
+			Assert.StartsWith("0005001E", Hex(packets[2]));
+			Assert.Equal(24 + 30 * 48, packets[2].Length);
+			Assert.Equal(24 + 48, packets[3].Length);
 			Assert.Equal(24 + 2 * 48, packets[0].Length);
 			Assert.Equal(24 + 48, packets[1].Length);
 			uint seconds = (uint)(new DateTime(2026, 12, 14, 10, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds;

@@ -81,6 +81,8 @@ namespace NetFlowSimulator
 			{
 				components.Dispose();
 			}
+			if (disposing && _socket != null)
+				_socket.Close();
 			base.Dispose(disposing);
 		}
 
@@ -670,9 +672,10 @@ namespace NetFlowSimulator
 		{
 			try
 			{
-				// IPAddress.Parse throws on a bad address. The catch only writes to debug output,
-				// so a bad address gives no visible error.
+				// IPAddress.Parse throws on a bad address, which the catch shows.
 				_ip = new IPEndPoint(IPAddress.Parse(textBoxDestinationAddress.Text.Trim()), Convert.ToInt32(numericUpDownPort.Value));
+				if (_socket != null)
+					_socket.Close();
 				_socket = new UdpClient();
 
 				// Setting the status to Stopped first keeps the UI interactive until SendData
@@ -686,6 +689,7 @@ namespace NetFlowSimulator
 			catch (Exception ex)
 			{
 				System.Diagnostics.Debug.WriteLine("Exception in btnSend_Click:  \n" + ex.ToString());
+				ShowMessageBox(ex.Message, "Send error!", MessageBoxIcon.Error);
 			}
 		}
 
@@ -1112,21 +1116,17 @@ namespace NetFlowSimulator
 									// Calculate and bump NetFlow flow sequence.
 									_flowsequence += 1;
 
-									// A packet is only cut when the header pair (unixSeconds,
-									// systemUpTime) changes, so consecutive records with the same
-									// pair share one v5 packet. The first record only seeds the
-									// pair, and a record whose seconds or uptime is zero never
-									// triggers a cut.
+									// A packet is cut when the header pair (unixSeconds,
+									// systemUpTime) changes or it holds the 30 records a v5 packet
+									// can carry, so consecutive records with the same pair share
+									// v5 packets. The first record only seeds the pair, and a
+									// record whose seconds or uptime is zero never triggers a cut.
 									if (unix_sec > 0 && sysUpTime > 0)
 									{
-										if(unix_sec != currentUnixSec || sysUpTime != currentSysUpTime)
+										if(unix_sec != currentUnixSec || sysUpTime != currentSysUpTime || v5DataQueue.Count == 30)
 										{
 											if (v5DataQueue.Count > 0)
 											{
-												// The count is cast to ushort, so a run of more than
-												// 65535 records with one header pair would wrap the
-												// header count while the buffer still holds every
-												// record.
 												int v5RecordCount = v5DataQueue.Count;
 
 												V5Header hdr = new V5Header();
@@ -1150,7 +1150,8 @@ namespace NetFlowSimulator
 																								
 												if (buffer.GetLength(0) > 0)
 												{
-													_sendStatus = DataSendStatus.Sending;
+													// A Stop pressed since the last check stays in force.
+													if (_sendStatus != DataSendStatus.Stopped) _sendStatus = DataSendStatus.Sending;
 													StatusUpdate(-1, string.Empty, _sendStatus);
 													_socket.Send(buffer, buffer.GetLength(0), _ip);
 													AddSentPacket();
@@ -1247,7 +1248,7 @@ namespace NetFlowSimulator
 									{
 										_socket.Send(buffer, buffer.GetLength(0), _ip);
 										AddSentPacket();
-										_sendStatus = DataSendStatus.Sending;
+										if (_sendStatus != DataSendStatus.Stopped) _sendStatus = DataSendStatus.Sending;
 										StatusUpdate(0, "Sending data...", _sendStatus);
 									}
 									if (_packetPauseFlag && _packetSendDelay > 0)
