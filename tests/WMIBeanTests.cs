@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using WMIBean;
 using Xunit;
 
@@ -21,7 +22,7 @@ namespace Tests
       <Win32_Service Name='W32Time' State='Stopped' ProcessId='0' />
       <Win32_Process ProcessId='42' Name='spoolsv.exe' />
       <CIM_DataFile Name='C:\temp\a.txt' FileSize='10' />
-      <Win32_NetworkAdapterConfiguration Index='1'><IPAddress>127.0.0.1</IPAddress><IPAddress>::1</IPAddress></Win32_NetworkAdapterConfiguration>
+      <Win32_NetworkAdapterConfiguration Index='1'><IPAddress>127.0.0.1</IPAddress><IPAddress>::1</IPAddress><DNSDomainSuffixSearchOrder>R&amp;D.example</DNSDomainSuffixSearchOrder></Win32_NetworkAdapterConfiguration>
     </NAMESPACE>
     <NAMESPACE NAME='root\wmi' />
   </HOST>
@@ -76,7 +77,7 @@ namespace Tests
 				+ "<INSTANCE_SERVICES1>\n<Name>Spooler</Name>\n<State>Running</State>\n</INSTANCE_SERVICES1>\n"
 				+ "<INSTANCE_SERVICES2>\n<Name>W32Time</Name>\n<State>Stopped</State>\n</INSTANCE_SERVICES2>\n"
 				+ "</CLASS_SERVICES>\n"
-				+ "<CLASS_NET>\n<INSTANCE_NET1>\n<Index>1</Index>\n<IPAddress>127.0.0.1,::1</IPAddress>\n</INSTANCE_NET1>\n</CLASS_NET>\n"
+				+ "<CLASS_NET>\n<INSTANCE_NET1>\n<Index>1</Index>\n<IPAddress>127.0.0.1,::1</IPAddress>\n<DNSDomainSuffixSearchOrder>R&amp;D.example</DNSDomainSuffixSearchOrder>\n</INSTANCE_NET1>\n</CLASS_NET>\n"
 				+ "<CLASS_BAD>\n<ERROR>\n<CODE>5</CODE>\n<MESSAGE>Invalid query </MESSAGE>\n<QUERY>SELECT FROM</QUERY>\n</ERROR>\n</CLASS_BAD>\n"
 				+ "</GETWMI>", answer);
 		}
@@ -188,12 +189,28 @@ namespace Tests
 			{
 				try
 				{
+					// clients that leave before their answer is written
+					byte[] request = Encoding.ASCII.GetBytes("<GETWMI>" + Creds + "<HOSTREQUESTS><S>SELECT * FROM Win32_Service</S></HOSTREQUESTS></GETWMI>");
+					for (int i = 0; i < 20; i++)
+					{
+						using (TcpClient gone = Programs.Connect(port))
+						{
+							gone.GetStream().Write(request, 0, request.Length);
+							gone.LingerState = new LingerOption(true, 0);
+						}
+					}
+					Thread.Sleep(500);
 					using (TcpClient client = Programs.Connect(port))
 					{
 						NetworkStream stream = client.GetStream();
 						Assert.Equal("<RESPONSE>\n<GETWMI><CLASS_OS>\n<INSTANCE_OS1>\n<Name>Windows Server</Name>\n<LastBootUpTime>20261214080000.000000+000</LastBootUpTime>\n</INSTANCE_OS1>\n</CLASS_OS>\n</GETWMI>\n</RESPONSE>\n",
 							Exchange(stream, "<GETWMI>" + Creds + "<CONNECT_TIMEOUT>5</CONNECT_TIMEOUT><WORK_TIMEOUT>5</WORK_TIMEOUT><HOSTREQUESTS><OS>SELECT * FROM Win32_OperatingSystem</OS></HOSTREQUESTS></GETWMI>"));
-						Assert.StartsWith("<RESPONSE>\n<UNKNOWN>\n<ERROR>\n<CODE>3</CODE>\n", Exchange(stream, "<GETWMI><CREDS>"));
+						// a request in two parts is answered once whole
+						byte[] firstPart = Encoding.ASCII.GetBytes("<GETWMI>" + Creds);
+						stream.Write(firstPart, 0, firstPart.Length);
+						Thread.Sleep(300);
+						Assert.StartsWith("<RESPONSE>\n<GETWMI><CLASS_S>\n<INSTANCE_S1>\n<Name>Spooler</Name>\n</INSTANCE_S1>", Exchange(stream, "<HOSTREQUESTS><S>SELECT Name FROM Win32_Service</S></HOSTREQUESTS></GETWMI>"));
+						Assert.StartsWith("<RESPONSE>\n<UNKNOWN>\n<ERROR>\n<CODE>3</CODE>\n", Exchange(stream, "<GETWMI><CREDS></GETWMI>"));
 						Assert.Equal("<RESPONSE>\n<UNKNOWN>\n<ERROR>\n<CODE>6</CODE>\n<MESSAGE>Invalid command tag specified.</MESSAGE>\n</ERROR>\n</UNKNOWN>\n</RESPONSE>\n",
 							Exchange(stream, "<STATUS>" + Creds + "</STATUS>"));
 						Assert.Equal("<RESPONSE>\n<GETWMI>\n<ERROR>\n<CODE>7</CODE>\n<MESSAGE>The RPC server is unavailable.</MESSAGE>\n</ERROR>\n</GETWMI>\n</RESPONSE>\n",

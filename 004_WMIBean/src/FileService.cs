@@ -67,7 +67,7 @@ namespace WMIBean
 			ManagementObjectCollection lFound = lSearcher.Get();
 			if (lMethod != null && lFound.Count == 0)
 			{
-				return WMIUpdate.createResponse(ErrorUtil.EC_FILEERROR, (lIsProcess ? "Process " : "File ") + SecurityElement.Escape(lName) + " was not found.", XMLUtil.NODE_FILEOP);
+				return WMIUpdate.createResponse(ErrorUtil.EC_FILEERROR, (lIsProcess ? "Process " : "File ") + lName + " was not found.", XMLUtil.NODE_FILEOP);
 			}
 
 			StringBuilder lResult = new StringBuilder();

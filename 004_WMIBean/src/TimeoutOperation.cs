@@ -43,6 +43,14 @@ namespace WMIBean
 
 		private void AsyncCallback(IAsyncResult ar)
 		{
+			try
+			{
+				((DoWorkDelegate)ar.AsyncState).EndInvoke(ar);
+			}
+			catch (Exception e)
+			{
+				error = e.Message;
+			}
 			isRunning = false;
 		}
 
@@ -57,7 +65,7 @@ namespace WMIBean
 					if (timeoutMiliseconds > 0)
 					{
 						DoWorkDelegate d = new DoWorkDelegate(DoWork);
-						d.BeginInvoke(new AsyncCallback(AsyncCallback), null);
+						d.BeginInvoke(new AsyncCallback(AsyncCallback), d);
 
 						int delay = 0;
 						while (isRunning && !isCancelled)

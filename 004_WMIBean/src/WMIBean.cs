@@ -75,7 +75,7 @@ namespace WMIBean
 			errorData.Append(XMLUtil.buildTag(XMLUtil.NODE_ERROR_CODE, true) + LNFEED);
 
 			errorData.Append(XMLUtil.buildTag(XMLUtil.NODE_ERROR_MESSAGE));
-			errorData.Append(pMessage);
+			errorData.Append(System.Security.SecurityElement.Escape(pMessage));
 			errorData.Append(XMLUtil.buildTag(XMLUtil.NODE_ERROR_MESSAGE, true) + LNFEED);
 
 			errorData.Append(XMLUtil.buildTag(XMLUtil.NODE_ERROR, true) + LNFEED);
@@ -143,6 +143,7 @@ namespace WMIBean
 			NetworkStream clientStream=tcpClient.GetStream();
 
 			byte[] recBuffer=new byte[4096];
+			System.Text.StringBuilder request = new System.Text.StringBuilder();
 			connected = true;
 
 			while(true)
@@ -164,7 +165,14 @@ namespace WMIBean
 				}
 
 				System.Text.ASCIIEncoding encoder = new System.Text.ASCIIEncoding();
-				string xmlString = encoder.GetString(recBuffer, 0, readIn);
+				// A request may take several reads: read on until it is whole.
+				request.Append(encoder.GetString(recBuffer, 0, readIn));
+				if(!isWholeRequest(request.ToString()))
+				{
+					continue;
+				}
+				string xmlString = request.ToString();
+				request.Length = 0;
 
                 try
 				{
@@ -182,7 +190,14 @@ namespace WMIBean
 				}
 				catch(System.Exception Ex)
 				{
-                    errorToClient(clientStream, null, 2, Ex.Message);
+					// The client may be gone, so that the answer can't be written either.
+					try
+					{
+                        errorToClient(clientStream, null, 2, Ex.Message);
+					}
+					catch(System.IO.IOException)
+					{
+					}
 					break;
 				}
 			}
@@ -192,6 +207,26 @@ namespace WMIBean
 			tcpClient = null;
 			System.GC.Collect();
 		}
+
+        /// <summary>
+        /// A request is whole once it parses, or fails to parse before its end: XML that
+        /// stops short fails at its end.
+        /// </summary>
+        private static bool isWholeRequest(string pXML)
+        {
+            try
+            {
+                System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(pXML);
+            }
+            catch(System.Xml.XmlException Xe)
+            {
+                string[] lines = pXML.Split('\n');
+                return Xe.LineNumber < lines.Length || Xe.LinePosition < lines[lines.Length - 1].Length;
+            }
+            return true;
+        }
 
         private static void printHelp(string errorCode)
         {

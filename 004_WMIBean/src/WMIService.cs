@@ -191,9 +191,9 @@ namespace WMIBean
                                                 else
                                                 {
                                                     if (i == 0)
-                                                        lNestedStr = lNestedStr + am.GetValue(i).ToString();
+                                                        lNestedStr = lNestedStr + SecurityElement.Escape(am.GetValue(i) + "");
                                                     else
-                                                        lNestedStr = lNestedStr + "," + am.GetValue(i).ToString();
+                                                        lNestedStr = lNestedStr + "," + SecurityElement.Escape(am.GetValue(i) + "");
                                                 }
                                             }
                                         }
@@ -264,9 +264,9 @@ namespace WMIBean
                         for (int i = 0; i < am.Length; i++)
                         {
                             if (i == 0)
-                                lNestedStr = lNestedStr + am.GetValue(i).ToString();
+                                lNestedStr = lNestedStr + am.GetValue(i);
                             else
-                                lNestedStr = lNestedStr + "," + am.GetValue(i).ToString();
+                                lNestedStr = lNestedStr + "," + am.GetValue(i);
                         }
                     }
                     else

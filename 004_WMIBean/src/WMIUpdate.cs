@@ -66,7 +66,7 @@ namespace WMIBean
                 }
                 foreach (ManagementObject lManagementObj in lManagementObject.Get())
                 {
-                    processAttributes(pUpdateBean, lManagementObj);
+                    processAttributes(pUpdateBean, lManagementObj, pMS);
                     lManagementObj.Put(lOptions);
                 }
             }
@@ -200,7 +200,10 @@ namespace WMIBean
         {
             Hashtable lInnerValues = processInnerValues(pAttr.Value);
             IEnumerator lInnerValuesItor = lInnerValues.Keys.GetEnumerator();
-            ManagementClass lManagementClass = new ManagementClass("\\root\\wmi", "MSiSCSIInitiator_TargetLoginOptions", new ObjectGetOptions());
+            // The login options class of the host and namespace updated, where one is given.
+            ManagementClass lManagementClass = pMS != null
+                ? new ManagementClass(pMS, new ManagementPath("MSiSCSIInitiator_TargetLoginOptions"), new ObjectGetOptions())
+                : new ManagementClass("\\root\\wmi", "MSiSCSIInitiator_TargetLoginOptions", new ObjectGetOptions());
             ManagementObject lManagementObj = lManagementClass.CreateInstance();
 
             while (lInnerValuesItor.MoveNext())
@@ -249,13 +252,13 @@ namespace WMIBean
                     for (int i = 0; i < lNameValues.Length; i++)
                     {
                         String lPair = lNameValues[i];
-                        String[] lNVP = lPair.Split('=');
+                        String[] lNVP = lPair.Split(new char[] { '=' }, 2);
                         lResult.Add(lNVP[0], lNVP[1]);
                     }
                 }
                 else
                 {
-                    String[] lNVP = pValues.Split('=');
+                    String[] lNVP = pValues.Split(new char[] { '=' }, 2);
                     lResult.Add(lNVP[0], lNVP[1]);
                 }
             }
@@ -309,12 +312,12 @@ namespace WMIBean
                 lResults.Append(pResponseCode);
                 lResults.Append(XMLUtil.buildTag("CODE",true) + "\n");
                 lResults.Append(XMLUtil.buildTag("MESSAGE"));
-                lResults.Append(pMessage);
+                lResults.Append(System.Security.SecurityElement.Escape(pMessage));
                 lResults.Append(XMLUtil.buildTag("MESSAGE", true) + "\n");
                 if (pQuery != null)
                 {
                     lResults.Append(XMLUtil.buildTag("QUERY"));
-                    lResults.Append(pQuery);
+                    lResults.Append(System.Security.SecurityElement.Escape(pQuery));
                     lResults.Append(XMLUtil.buildTag("QUERY",true) + "\n");
                 }
                 lResults.Append(XMLUtil.buildTag("ERROR",true) + "\n");
