@@ -133,7 +133,7 @@ namespace WMINotifications {
 						// ReadLine returns null at end of stream: the client has gone, which
 						// ends the read loop.
 						if(_tmp == null) connected = false;
-						if(_tmp != null) {
+						else {
 							_tmp = _tmp.Trim();
 							writeDebug("_tmp = " + _tmp);
 							_clientRequest.Append(_tmp);

@@ -167,11 +167,11 @@ namespace WMIBean
 				System.Text.ASCIIEncoding encoder = new System.Text.ASCIIEncoding();
 				// A request may take several reads: read on until it is whole.
 				request.Append(encoder.GetString(recBuffer, 0, readIn));
-				if(!isWholeRequest(request.ToString()))
+				string xmlString = request.ToString();
+				if(!isWholeRequest(xmlString))
 				{
 					continue;
 				}
-				string xmlString = request.ToString();
 				request.Length = 0;
 
                 try
