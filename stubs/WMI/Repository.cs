@@ -26,14 +26,16 @@ namespace System.Management
 		}
 
 		/// <summary>
-		/// Reads the file anew, so that separate processes see each other's changes.
+		/// Reads the file anew, so that separate processes see each other's changes. The file
+		/// stays open to writers, so that no write is refused; one caught half written fails to parse.
 		/// </summary>
 		internal static XmlDocument Load()
 		{
 			XmlDocument doc = new XmlDocument();
 			lock (Sync)
 			{
-				doc.Load(FileName);
+				using (FileStream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+					doc.Load(stream);
 			}
 			return doc;
 		}
