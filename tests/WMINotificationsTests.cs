@@ -207,10 +207,6 @@ namespace Tests
 			}
 			finally
 			{
-				// stopped once idle: an abort in the middle of reading the repository leaves it open
-				for (int i = 0; i < 50; i++)
-					worker.removeHost("host" + i);
-				Thread.Sleep(1000);
 				worker.stopMonitoring();
 			}
 		}
