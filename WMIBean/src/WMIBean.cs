@@ -47,7 +47,7 @@ namespace WMIBean
 
 		public static void respondToClient(NetworkStream sw, WMIClass pWMIClass)
 		{
-            if (pWMIClass.ErrorCode == -1)
+            if (pWMIClass.ErrorCode == ErrorUtil.EC_SUCCESS)
 			{
 				clientWrite(sw, XMLUtil.buildResponse(pWMIClass.RequestResponse));
 				return;
@@ -193,7 +193,7 @@ namespace WMIBean
 					// The client may be gone, so that the answer can't be written either.
 					try
 					{
-                        errorToClient(clientStream, null, 2, Ex.Message);
+                        errorToClient(clientStream, null, ErrorUtil.EC_TIMEOUT, Ex.Message);
 					}
 					catch(System.IO.IOException)
 					{

@@ -10,7 +10,7 @@ namespace WMIBean
 	/// </summary>
 	class WMIClass
 	{
-		private int errorCode = -1;
+		private int errorCode = ErrorUtil.EC_SUCCESS;
 		private String errorMsg = null;
 		private String requestResponse = null;
 		private int clientCommand = 0;

@@ -51,13 +51,13 @@ namespace WMIBean
         {
             switch (pWMIClass.ClientCommand)
             {
-                case 1:
+                case XMLUtil.GETWMI:
                     return "GETWMI";
-                case 2:
+                case XMLUtil.SETWMI:
                     return "SETWMI";
-                case 3:
+                case XMLUtil.FILEOP:
                     return "FILE";
-                case 4:
+                case XMLUtil.CONTROLOP:
                     return "CONTROL";
             }
             return "UNKNOWN";
@@ -72,16 +72,16 @@ namespace WMIBean
         public static void invalidCommand(WMIClass pWMIClass)
         {
             pWMIClass.ErrorMsg = "Invalid command tag specified.";
-            pWMIClass.ErrorCode = 6;
+            pWMIClass.ErrorCode = ErrorUtil.EC_INVCOMMAND;
         }
 
         public static ManagementScope connectToHost(WMIClass pWMIClass)
         {
             DoWorkWithTimeouts lDoWork = new DoWorkWithTimeouts(pWMIClass, false, pWMIClass.ConnectTimeout * 1000);
             lDoWork.Start();
-            if (lDoWork.ManagementScope == null && pWMIClass.ErrorCode == -1)
+            if (lDoWork.ManagementScope == null && pWMIClass.ErrorCode == ErrorUtil.EC_SUCCESS)
             {
-                pWMIClass.ErrorCode = 2;
+                pWMIClass.ErrorCode = ErrorUtil.EC_TIMEOUT;
                 pWMIClass.ErrorMsg = "Host did not connect in set time. Timeout was enforced";
             }
             return lDoWork.ManagementScope;
@@ -91,9 +91,9 @@ namespace WMIBean
         {
             DoWorkWithTimeouts lDoWork = new DoWorkWithTimeouts(pWMIClass, pRetryWithoutCreds, pWMIClass.ConnectTimeout * 1000);
             lDoWork.Start();
-            if (lDoWork.ManagementScope == null && pWMIClass.ErrorCode == -1)
+            if (lDoWork.ManagementScope == null && pWMIClass.ErrorCode == ErrorUtil.EC_SUCCESS)
             {
-                pWMIClass.ErrorCode = 2;
+                pWMIClass.ErrorCode = ErrorUtil.EC_TIMEOUT;
                 pWMIClass.ErrorMsg = "Host did not connect in set time. Timeout was enforced";
             }
             return lDoWork.ManagementScope;
@@ -230,7 +230,7 @@ namespace WMIBean
                     }
                     catch (Exception e)
                     {
-                        lResult.Append(WMIUpdate.createResponse(5, e.Message, "CLASS_" + item.Key.ToString(), lClassName));
+                        lResult.Append(WMIUpdate.createResponse(ErrorUtil.EC_INVCIMTABLE, e.Message, "CLASS_" + item.Key.ToString(), lClassName));
                     }
                 }
             }
@@ -314,7 +314,7 @@ namespace WMIBean
                         }
                         break;
                     default:
-                        pWMIClass.ErrorCode = 6;
+                        pWMIClass.ErrorCode = ErrorUtil.EC_INVCOMMAND;
                         pWMIClass.ErrorMsg = "Control code was not a valid number.";
                         break;
                 }
@@ -347,16 +347,16 @@ namespace WMIBean
             {
                 switch (wmiclass.ClientCommand)
                 {
-                    case 1:
+                    case XMLUtil.GETWMI:
                         WMIService.getWMI(wmiclass);
                         break;
-                    case 2:
+                    case XMLUtil.SETWMI:
                         WMIService.setWMI(wmiclass);
                         break;
-                    case 3:
+                    case XMLUtil.FILEOP:
                         FileService.processCommands(wmiclass);
                         break;
-                    case 4:
+                    case XMLUtil.CONTROLOP:
                         WMIService.controlOperation(wmiclass);
                         break;
                     default:
@@ -440,7 +440,7 @@ namespace WMIBean
                 }catch(Exception e)
                 {
                     error = e.Message;
-                    wmiclass.ErrorCode = 2;
+                    wmiclass.ErrorCode = ErrorUtil.EC_TIMEOUT;
                     wmiclass.ErrorMsg = e.Message;
                 }
 	        }

@@ -62,7 +62,7 @@ namespace WMIBean
                 ManagementObjectSearcher lManagementObject = getManagementObject(pMS, pUpdateBean.CIMClass, pUpdateBean.CIMKey);
                 if (lManagementObject.Get().Count == 0)
                 {
-                    return createResponse(7, "Key returned no instances to update", "CLASS_" + pUpdateBean.CIMClass);
+                    return createResponse(ErrorUtil.EC_UPDATEFAIL, "Key returned no instances to update", "CLASS_" + pUpdateBean.CIMClass);
                 }
                 foreach (ManagementObject lManagementObj in lManagementObject.Get())
                 {
@@ -72,9 +72,9 @@ namespace WMIBean
             }
             catch (Exception e)
             {
-                return createResponse(7, e.Message, "CLASS_" + pUpdateBean.CIMClass);
+                return createResponse(ErrorUtil.EC_UPDATEFAIL, e.Message, "CLASS_" + pUpdateBean.CIMClass);
             }
-            return createResponse(-1, "", "CLASS_" + pUpdateBean.CIMClass);
+            return createResponse(ErrorUtil.EC_SUCCESS, "", "CLASS_" + pUpdateBean.CIMClass);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace WMIBean
                 ManagementObjectSearcher lManagementObject = getManagementObject(pMS, pUpdateBean.CIMClass, pUpdateBean.CIMKey);
                 if (lManagementObject.Get().Count == 0)
                 {
-                    return createResponse(7, "Key returned no instances to update", "CLASS_" + pUpdateBean.CIMClass);
+                    return createResponse(ErrorUtil.EC_UPDATEFAIL, "Key returned no instances to update", "CLASS_" + pUpdateBean.CIMClass);
                 }
 
                 object[] lParams = new object[] { };
@@ -101,9 +101,9 @@ namespace WMIBean
             }
             catch (Exception e)
             {
-                return createResponse(7, e.Message, "CLASS_" + pUpdateBean.CIMClass);
+                return createResponse(ErrorUtil.EC_UPDATEFAIL, e.Message, "CLASS_" + pUpdateBean.CIMClass);
             }
-            return createResponse(-1, "", "CLASS_" + pUpdateBean.CIMClass);
+            return createResponse(ErrorUtil.EC_SUCCESS, "", "CLASS_" + pUpdateBean.CIMClass);
         }
 
         /// <summary>
@@ -130,11 +130,11 @@ namespace WMIBean
             catch (Exception e)
             {
                 if (e.Message != null && e.Message.ToLower().IndexOf("generic") > -1)
-                    return createResponse(-1, "", "CLASS_" + pUpdateBean.CIMClass);
+                    return createResponse(ErrorUtil.EC_SUCCESS, "", "CLASS_" + pUpdateBean.CIMClass);
                 else
-                    return createResponse(7, e.Message, "CLASS_" + pUpdateBean.CIMClass);
+                    return createResponse(ErrorUtil.EC_UPDATEFAIL, e.Message, "CLASS_" + pUpdateBean.CIMClass);
             }
-            return createResponse(-1, "", "CLASS_" + pUpdateBean.CIMClass);
+            return createResponse(ErrorUtil.EC_SUCCESS, "", "CLASS_" + pUpdateBean.CIMClass);
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace WMIBean
                 ManagementObjectSearcher lManagementObject = getManagementObject(pMS, pUpdateBean.CIMClass, pUpdateBean.CIMKey);
                 if (lManagementObject.Get().Count == 0)
                 {
-                    return createResponse(9, "Key returned no instances to delete", "CLASS_" + pUpdateBean.CIMClass);
+                    return createResponse(ErrorUtil.EC_DELETEFAIL, "Key returned no instances to delete", "CLASS_" + pUpdateBean.CIMClass);
                 }
                 foreach (ManagementObject lManagementObj in lManagementObject.Get())
                 {
@@ -159,9 +159,9 @@ namespace WMIBean
             }
             catch (Exception e)
             {
-                return createResponse(7, e.Message, "CLASS_" + pUpdateBean.CIMClass);
+                return createResponse(ErrorUtil.EC_UPDATEFAIL, e.Message, "CLASS_" + pUpdateBean.CIMClass);
             }
-            return createResponse(-1, pUpdateBean.CIMKey, "CLASS_" + pUpdateBean.CIMClass);
+            return createResponse(ErrorUtil.EC_SUCCESS, pUpdateBean.CIMKey, "CLASS_" + pUpdateBean.CIMClass);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace WMIBean
         {
             StringBuilder lResults = new StringBuilder();
             lResults.Append(XMLUtil.buildTag(pClass) + "\n");
-            if (pResponseCode == -1)
+            if (pResponseCode == ErrorUtil.EC_SUCCESS)
             {
                 lResults.Append(XMLUtil.buildTag("SUCCESS"));
                 lResults.Append(XMLUtil.buildTag("SUCCESS",true) + "\n");

@@ -99,7 +99,7 @@ namespace WMIBean
 			}
 			catch(XmlException Xe)
 			{
-				wmiBean.ErrorCode = 3;
+				wmiBean.ErrorCode = ErrorUtil.EC_INVDOC;
 				wmiBean.ErrorMsg = Xe.Message;
 				return wmiBean;
 			}
@@ -135,18 +135,18 @@ namespace WMIBean
 				{
 					WMIService.processCommand(wmiBean);
 
-					if(wmiBean.ErrorCode == -1 && wmiBean.RequestResponse == null)
+					if(wmiBean.ErrorCode == ErrorUtil.EC_SUCCESS && wmiBean.RequestResponse == null)
 					{
-						wmiBean.ErrorCode = 2;
+						wmiBean.ErrorCode = ErrorUtil.EC_TIMEOUT;
 						wmiBean.ErrorMsg = "Host did return data in the set time. Timeout was enforced";
 					}
 				}
 				catch(Exception Ex)
 				{
 					// EXCEPTION SOMEWHERE [IGNORE IF ERROR ALREADY SET]
-					if(wmiBean.ErrorCode == -1)
+					if(wmiBean.ErrorCode == ErrorUtil.EC_SUCCESS)
 					{
-						wmiBean.ErrorCode = 7;
+						wmiBean.ErrorCode = ErrorUtil.EC_UNKNOWN;
 						wmiBean.ErrorMsg = Ex.Message;
 					}
 				}

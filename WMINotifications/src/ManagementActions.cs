@@ -9,7 +9,7 @@ namespace WMINotifications
 {
 	internal class ManagementActions
 	{
-		private int errorCode = -1;
+		private int errorCode = ErrorUtil.EC_SUCCESS;
 		private string errorMsg = null;
 		private XmlDocument rawXML = null;
 		public string requestResponse = null;

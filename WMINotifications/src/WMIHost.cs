@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Management;
+using WMIBean;
 
 namespace WMINotifications
 {
@@ -18,7 +19,7 @@ namespace WMINotifications
 		/// <summary>
 		/// -1 means no error, matching the convention in respondToClient.
 		/// </summary>
-		int errorCode = -1;
+		int errorCode = ErrorUtil.EC_SUCCESS;
 		String errorMsg=null;
 		int errorCount = 0;
 		

@@ -8,6 +8,7 @@ using System.Text;
 using System.Timers;
 using System.Threading;
 using System.Reflection;
+using WMIBean;
 
 
 
@@ -71,7 +72,7 @@ namespace WMINotifications {
 		/// action's message.
 		/// </summary>
 		public static void respondToClient(StreamWriter sw,ManagementActions pMgmtActions){
-			if(pMgmtActions.ErrorCode == -1){
+			if(pMgmtActions.ErrorCode == ErrorUtil.EC_SUCCESS){
 				sw.WriteLine(XMLUtil.buildNotification(pMgmtActions.RequestResponse));
 			} else {
 				errorToClient(sw, pMgmtActions, pMgmtActions.ErrorCode,pMgmtActions.ErrorMsg);

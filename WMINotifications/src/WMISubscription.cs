@@ -20,7 +20,7 @@ namespace WMINotifications
     private string reverseWhereClause;
     private string keyInfo;
     private string eventNamespace = null;
-		private int errorCode = -1;
+		private int errorCode = ErrorUtil.EC_SUCCESS;
 		private string errorMsg = null;
 
     private string cimQuery = null;

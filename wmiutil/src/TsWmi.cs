@@ -139,13 +139,13 @@ namespace WMIBean
 
                 switch(wub.CRUDAction)
                 {
-                    case 0 :
+                    case WMIUpdateBean.ACTION_UPDATE :
                         sb.Append(updateManagementClass(pWMIClass, wub, pMS));
                         break;
-                    case 1 :
+                    case WMIUpdateBean.ACTION_CREATE :
                         sb.Append(createManagementClass(pWMIClass, wub, pMS));
                         break;
-                    case 2:
+                    case WMIUpdateBean.ACTION_DELETE:
                         sb.Append(deleteManagementClass(pWMIClass, wub, pMS));
                         break;
                 }
@@ -165,7 +165,7 @@ namespace WMIBean
 
                 if(mgmtResults.Get().Count==0)
                 {
-                    return(createResponse(7 ,"Key returned no instances to update",
+                    return(createResponse(ErrorUtil.EC_UPDATEFAIL,"Key returned no instances to update",
                         "CLASS_" + pUpdateBean.CIMClass));
                 }
                 foreach (ManagementObject WmiCS in mgmtResults.Get())
@@ -175,10 +175,10 @@ namespace WMIBean
                 }
             } catch (Exception e)
             {
-                return(createResponse(7 ,e.Message,
+                return(createResponse(ErrorUtil.EC_UPDATEFAIL,e.Message,
                     "CLASS_" + pUpdateBean.CIMClass));
             }
-            return(createResponse(-1,"",
+            return(createResponse(ErrorUtil.EC_SUCCESS,"",
                 "CLASS_" + pUpdateBean.CIMClass));
         }
         public static string createManagementClass(WMIClass pWMIClass,
@@ -200,13 +200,13 @@ namespace WMIBean
             catch (Exception e)
             {
                 if((e.Message != null) && (e.Message.ToLower().IndexOf("generic") > -1))
-                    return(createResponse(-1,"",
+                    return(createResponse(ErrorUtil.EC_SUCCESS,"",
                         "CLASS_" + pUpdateBean.CIMClass));
                 else
-                    return(createResponse(7 ,e.Message,
+                    return(createResponse(ErrorUtil.EC_UPDATEFAIL,e.Message,
                         "CLASS_" + pUpdateBean.CIMClass));
             }
-            return(createResponse(-1,"",
+            return(createResponse(ErrorUtil.EC_SUCCESS,"",
                 "CLASS_" + pUpdateBean.CIMClass));
         }
         public static string deleteManagementClass(WMIClass pWMIClass,
@@ -219,7 +219,7 @@ namespace WMIBean
 
                 if(mgmtResults.Get().Count==0)
                 {
-                    return(createResponse(9 ,"Key returned no instances to delete",
+                    return(createResponse(ErrorUtil.EC_DELETEFAIL,"Key returned no instances to delete",
                         "CLASS_" + pUpdateBean.CIMClass));
                 }
                 foreach (ManagementObject WmiCS in mgmtResults.Get())
@@ -228,10 +228,10 @@ namespace WMIBean
                 }
             } catch (Exception e)
             {
-                return(createResponse(7 ,e.Message,
+                return(createResponse(ErrorUtil.EC_UPDATEFAIL,e.Message,
                     "CLASS_" + pUpdateBean.CIMClass));
             }
-            return(createResponse(-1,pUpdateBean.CIMKey,
+            return(createResponse(ErrorUtil.EC_SUCCESS,pUpdateBean.CIMKey,
                 "CLASS_" + pUpdateBean.CIMClass));
         }
         public static void processAttributes(WMIUpdateBean pUpdateBean,
@@ -366,7 +366,7 @@ namespace WMIBean
             StringBuilder sb = new StringBuilder();
             sb.Append(XMLUtil.buildTag(pClass) + "\n");
 
-            if (pResponseCode == -1)
+            if (pResponseCode == ErrorUtil.EC_SUCCESS)
             {
                 sb.Append(XMLUtil.buildTag("SUCCESS"));
                 sb.Append(XMLUtil.buildTag("SUCCESS", true) + "\n");
