@@ -190,7 +190,7 @@ namespace NetFlowSimulator
         /// </summary>
         private ushort Endian16(ushort item)
         {
-            return (ushort)((int)((item & 0xff) << 8) + (int)((item & 0xff00) >> 8));
+            return (ushort)(((item & 0xff) << 8) + ((item & 0xff00) >> 8));
         }
         /// <summary>
         /// Reverses all four bytes, for example 0x11223344 becomes 0x44332211. Masks are applied

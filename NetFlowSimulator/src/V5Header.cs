@@ -100,7 +100,7 @@ namespace NetFlowSimulator
         /// </summary>
         private ushort Endian16(ushort item)
         {
-            return (ushort)((int)((item & 0xff) << 8) + (int)((item & 0xff00) >> 8));
+            return (ushort)(((item & 0xff) << 8) + ((item & 0xff00) >> 8));
         }
         private uint Endian32(uint item)
         {

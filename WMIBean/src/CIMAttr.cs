@@ -30,8 +30,7 @@ namespace WMIBean
         }
         public override String ToString()
         {
-            String lResult = "Name: " + name + ", Value: " + attrvalue + ", Type: " + type + "\n";
-            return lResult;
+            return "Name: " + name + ", Value: " + attrvalue + ", Type: " + type + "\n";
         }
 	}
 }

@@ -231,7 +231,7 @@ namespace WMIBean
             uint[] lResult = new uint[lCharArray.Length];
             for (int i = 0; i < lCharArray.Length; i++)
             {
-                lResult[i] = (uint) lCharArray[i];
+                lResult[i] = lCharArray[i];
             }
             return lResult;
         }
@@ -269,7 +269,6 @@ namespace WMIBean
 
         private static ManagementObjectSearcher getManagementObject(ManagementScope pScope, String pClass, String pKey)
         {
-            ObjectQuery query;
             SelectQuery lQuery = new SelectQuery();
 
             if (pKey == null || pKey.Trim().Length == 0)
@@ -280,9 +279,8 @@ namespace WMIBean
             {
                 lQuery.QueryString = String.Format("SELECT * FROM {0} WHERE {1}", pClass, pKey);
             }
-            query = lQuery;
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(pScope, query);
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(pScope, lQuery);
             return searcher;
         }
 

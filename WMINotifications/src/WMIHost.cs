@@ -47,10 +47,8 @@ namespace WMINotifications
 	   	/// </summary>
 	   	public void StopMonitoring(bool pClearSubscriptions){
 			IEnumerator _enumwo = hostSubscriptions.Values.GetEnumerator();
-			int _iCount = 0;
 			if(WMINotifications.debug)Console.WriteLine("StopMonitoring 1");
 			while(_enumwo.MoveNext()){
-				_iCount++;
 				WMISubscription _subcription = (WMISubscription)_enumwo.Current;
 		        if(WMINotifications.debug)Console.WriteLine("_subcription = " + _subcription.ToString());
 				_subcription.stopSubscription();
@@ -68,9 +66,7 @@ namespace WMINotifications
 	   	/// </summary>
 	   	public void StartMonitoring(){
 			IEnumerator _enumwo = hostSubscriptions.Values.GetEnumerator();
-			int _iCount = 0;
 			while(_enumwo.MoveNext()){
-				_iCount++;
 				WMISubscription _subcription = (WMISubscription)_enumwo.Current;
 				if(!_subcription.isMonitoring()){
 					_subcription.startSubscription(this);

@@ -153,7 +153,7 @@ namespace WMINotifications
       // we need to process the results, but we should have no more than 1
       foreach (ManagementObject mgmtObject in mgmtObjects)
       {
-        DateTime _start = ParseCIMDateTime((string)mgmtObject["LastBootUpTime"].ToString());
+        DateTime _start = ParseCIMDateTime(mgmtObject["LastBootUpTime"].ToString());
         if (_start != DateTime.MinValue)
         {
           uptime = DateTime.Now - _start;
