@@ -155,32 +155,32 @@ namespace NetFlowSimulator
         /// </summary>
         public byte[] GetBytes()
         {
-            byte[] _Header = new byte[V5Data.Size];
-            Array.Copy(BitConverter.GetBytes(this._srcaddr), 0, _Header, 0, 4);
-            Array.Copy(BitConverter.GetBytes(this._dstaddr), 0, _Header, 4, 4);
-            Array.Copy(BitConverter.GetBytes(this._nexthop), 0, _Header, 8, 4);
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._input)), 0, _Header, 12, 2);
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._output)), 0, _Header, 14, 2);
-            Array.Copy(BitConverter.GetBytes(this.Endian32(this._dPkts)), 0, _Header, 16, 4);
-            Array.Copy(BitConverter.GetBytes(this.Endian32(this._dOctets)), 0, _Header, 20, 4);
-            Array.Copy(BitConverter.GetBytes(this.Endian32(this._First)), 0, _Header, 24, 4);
-            Array.Copy(BitConverter.GetBytes(this.Endian32(this._Last)), 0, _Header, 28, 4);
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._srcport)), 0, _Header, 32, 2);
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._dstport)), 0, _Header, 34, 2);
+            byte[] _Record = new byte[V5Data.Size];
+            Array.Copy(BitConverter.GetBytes(this._srcaddr), 0, _Record, 0, 4);
+            Array.Copy(BitConverter.GetBytes(this._dstaddr), 0, _Record, 4, 4);
+            Array.Copy(BitConverter.GetBytes(this._nexthop), 0, _Record, 8, 4);
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._input)), 0, _Record, 12, 2);
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._output)), 0, _Record, 14, 2);
+            Array.Copy(BitConverter.GetBytes(this.Endian32(this._dPkts)), 0, _Record, 16, 4);
+            Array.Copy(BitConverter.GetBytes(this.Endian32(this._dOctets)), 0, _Record, 20, 4);
+            Array.Copy(BitConverter.GetBytes(this.Endian32(this._First)), 0, _Record, 24, 4);
+            Array.Copy(BitConverter.GetBytes(this.Endian32(this._Last)), 0, _Record, 28, 4);
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._srcport)), 0, _Record, 32, 2);
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._dstport)), 0, _Record, 34, 2);
             // Single-byte fields need no swapping and go straight into offsets 36 to 39 and 44 to
             // 45.
-            _Header[36] = this._pad1;
-            _Header[37] = this._tcp_flags;
-            _Header[38] = this._prot;
-            _Header[39] = this._tos;
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._src_as)), 0, _Header, 40, 2);
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._dst_as)), 0, _Header, 42, 2);
-            _Header[44] = this._src_mask;
-            _Header[45] = this._dst_mask;
+            _Record[36] = this._pad1;
+            _Record[37] = this._tcp_flags;
+            _Record[38] = this._prot;
+            _Record[39] = this._tos;
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._src_as)), 0, _Record, 40, 2);
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._dst_as)), 0, _Record, 42, 2);
+            _Record[44] = this._src_mask;
+            _Record[45] = this._dst_mask;
             // The 2-byte trailing pad completes the record at offset 47, the last index of a
             // 48-byte array.
-            Array.Copy(BitConverter.GetBytes(this.Endian16(this._pad2)), 0, _Header, 46, 2);
-            return _Header;
+            Array.Copy(BitConverter.GetBytes(this.Endian16(this._pad2)), 0, _Record, 46, 2);
+            return _Record;
         }
 
         /// <summary>

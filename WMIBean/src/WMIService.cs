@@ -164,12 +164,12 @@ namespace WMIBean
                         {
                             lbuf.Append(CLASS_NODE + item.Key.ToString() + CLOSE_NODER);
                             int lCounter = 0;
-                            foreach (ManagementObject instance2 in lMgmtObjs.Get())
+                            foreach (ManagementObject lInstance in lMgmtObjs.Get())
                             {
                                 lCounter++;
                                 String lField = item.Key.ToString() + lCounter;
                                 lbuf.Append(INSTANCE_NODE + lField + CLOSE_NODER);
-                                foreach (System.Management.PropertyData data in instance2.Properties)
+                                foreach (System.Management.PropertyData data in lInstance.Properties)
                                 {
                                     if (data.Value != null && data.Value is ManagementBaseObject)
                                     {
@@ -212,7 +212,7 @@ namespace WMIBean
                                 
                                 lbuf.Append(CINSTANCE_NODE + lField + CLOSE_NODER);
 
-                                instance2.Dispose();
+                                lInstance.Dispose();
                             } //end query
                             
                             if (lbuf.Length > 0)
@@ -250,8 +250,8 @@ namespace WMIBean
 
         public static String getNestedObject(ManagementBaseObject obj)
         {
-            StringBuilder pBuf = new StringBuilder();
-            pBuf.Append("<OBJECT_" + obj.ToString() + CLOSE_NODER);
+            StringBuilder lBuf = new StringBuilder();
+            lBuf.Append("<OBJECT_" + obj.ToString() + CLOSE_NODER);
 
             foreach(PropertyData data in obj.Properties)
             {
@@ -271,15 +271,15 @@ namespace WMIBean
                     }
                     else
                         lNestedStr = "";
-                    pBuf.Append("<" + data.Name + ">" + SecurityElement.Escape(lNestedStr.ToString()) + COPEN_NODE + data.Name + CLOSE_NODER);
+                    lBuf.Append("<" + data.Name + ">" + SecurityElement.Escape(lNestedStr.ToString()) + COPEN_NODE + data.Name + CLOSE_NODER);
                 }
                 else
                 {
-                    pBuf.Append("<" + data.Name + ">" + SecurityElement.Escape(data.Value + "") + COPEN_NODE + data.Name + CLOSE_NODER);
+                    lBuf.Append("<" + data.Name + ">" + SecurityElement.Escape(data.Value + "") + COPEN_NODE + data.Name + CLOSE_NODER);
                 }
             }
-            pBuf.Append("</OBJECT_" + obj.ToString() +  CLOSE_NODER);
-            return pBuf.ToString();
+            lBuf.Append("</OBJECT_" + obj.ToString() +  CLOSE_NODER);
+            return lBuf.ToString();
         }
 
         /// <summary>

@@ -118,9 +118,9 @@ namespace WMINotifications {
 	  			Socket _ns = listener.AcceptSocket();
 	            connected = true;
 		        Console.WriteLine(string.Format("Instance {0} :: Service() - Connected",listenPort));
-		        Stream _ns2 = new NetworkStream(_ns);
-				StreamReader _sr = new StreamReader(_ns2);
-		        StreamWriter _sw = new StreamWriter(_ns2);
+		        Stream _stream = new NetworkStream(_ns);
+				StreamReader _sr = new StreamReader(_stream);
+		        StreamWriter _sw = new StreamWriter(_stream);
 				try{
 					StringBuilder _clientRequest = new StringBuilder();
 					String _tmp=null;
